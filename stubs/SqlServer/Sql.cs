@@ -32,7 +32,7 @@ namespace SqlServer
 				var body = Regex.Match(create.Groups[3].Value, @"^\s*begin\b(.*)\bend\s*;?\s*$", Options);
 				string parameters = string.Join(",", Regex.Matches(create.Groups[2].Value, @"@\w+").Select(m => m.Value));
 
-				Query($"insert into __procedures (name, parameters, body) values (@name, @parameters, @body)", new Dictionary<string, object>
+				Query("insert into __procedures (name, parameters, body) values (@name, @parameters, @body)", new Dictionary<string, object>
 				{
 					["@name"] = ObjectName(create.Groups[1].Value),
 					["@parameters"] = parameters,
