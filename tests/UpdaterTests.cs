@@ -87,12 +87,21 @@ namespace Tests
 			Assert.False(File.Exists(Path.Combine(data, "X_Upgrading.mdf")));
 		}
 
-		[Fact]
-		public void BakThatIsNoBackupLeavesTheDatabaseAsItWas()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)] // restored over X, then step 2 fails reading tbInfo
+		public void FailedStep2LeavesTheDatabaseAsItWas(bool bakIsDatabaseWithoutTbInfo)
 		{
 			StartServer();
 			MakeDatabase(Path.Combine(data, "X.mdf"), 5, 1, "Press");
-			File.WriteAllText(Path.Combine(backups, "NEXT_OEE.BAK"), "not a backup");
+			if (bakIsDatabaseWithoutTbInfo)
+			{
+				using var connection = new SqliteConnection($"Data Source={Path.Combine(backups, "NEXT_OEE.BAK")};Pooling=False");
+				connection.Open();
+				new SqliteCommand("create table tbOther (Id int)", connection).ExecuteNonQuery();
+			}
+			else
+				File.WriteAllText(Path.Combine(backups, "NEXT_OEE.BAK"), "not a backup");
 
 			var (exitCode, output) = RunUpdater("X", backups);
 

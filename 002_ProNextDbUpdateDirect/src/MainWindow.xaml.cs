@@ -261,6 +261,7 @@ namespace ProNextDbUpdateDirect
         #region Methods
 
         #region Log.
+        private readonly object LogFileLock = new object();
         /// <summary>
         /// Logs to file.
         /// </summary>
@@ -269,7 +270,8 @@ namespace ProNextDbUpdateDirect
         {
             // The file path is relative, so the log is written to the current working directory
             // and appended to across runs. Output lines from both streams may call this method
-            // concurrently.
+            // concurrently, so one writer at a time holds the file.
+            lock (LogFileLock)
             using (System.IO.StreamWriter writer = new System.IO.StreamWriter("ProNextUpdateLog.txt", true))
             {
                 writer.WriteLine(DateTime.Now.ToString() + " - " + textToLog);
@@ -327,17 +329,17 @@ namespace ProNextDbUpdateDirect
                 // clears the cached text to force a reload.
                 if (cbDBServer.Text != cbInstanceText)
                 {
-                    using (SqlConnection cn = new SqlConnection(GetUIConnectionString() + ";Connect Timeout=3"))
+                    // The list is read without the typed database as the catalog, so a partial or
+                    // unknown name does not make the login fail.
+                    SqlConnectionStringBuilder listConnectionBuilder = new SqlConnectionStringBuilder(GetUIConnectionString());
+                    listConnectionBuilder.Remove("Initial Catalog");
+                    using (SqlConnection cn = new SqlConnection(listConnectionBuilder.ConnectionString + ";Connect Timeout=3"))
                     {
                         Cursor OldCursor = Mouse.OverrideCursor;
 
                         try
                         {
                             Mouse.OverrideCursor = Cursors.Wait;
-                            // The server text is cached before the connection opens. A failed load
-                            // is therefore not retried on the next dropdown open unless the text
-                            // changes or F5 is pressed.
-                            cbInstanceText = cbDBServer.Text;
 
                             cn.Open();
                             // database_id values 1 to 4 are the system databases, so only user
@@ -354,6 +356,9 @@ namespace ProNextDbUpdateDirect
                             cn.Close();
 
                             SQLServerDatabases = DBList;
+                            // The server text is cached only after a successful load, so a failed
+                            // load is retried on the next dropdown open.
+                            cbInstanceText = cbDBServer.Text;
 
                         }
                         catch (Exception e)

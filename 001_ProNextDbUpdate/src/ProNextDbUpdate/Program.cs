@@ -67,7 +67,7 @@ namespace ProNextDbUpdate
 			}
 
 			// Prints a progress dot each second while a long step runs; Change(1000, 1000) starts
-			// it and Change(0, 0) is used to stop it between steps.
+			// it and Change(Timeout.Infinite, Timeout.Infinite) stops it between steps.
 			DotTimer = new Timer((x) => { Console.Write("."); });
 
 			string connectionString = args[0];
@@ -77,8 +77,8 @@ namespace ProNextDbUpdate
 			sqlConnectionStringBuilder.ApplicationName = "NExT Database Upgrade";
 
 			// Replaces the engine's whole connection string, so the integrated-security default
-			// set in UpgradeEngine is overwritten by whatever args[0] holds.
-			UpgradeEngine.SQLServerInstance = args[0];
+			// set in UpgradeEngine is overwritten by args[0] with the timeout and name above.
+			UpgradeEngine.SQLServerInstance = sqlConnectionStringBuilder.ConnectionString;
 			string databaseName = args[1];
 
 			if (!Console.IsOutputRedirected)
@@ -94,7 +94,7 @@ namespace ProNextDbUpdate
 
 			DotTimer.Change(1000, 1000);
 			var result1 = UpgradeEngine.UpgradeDatabaseStart(databaseName);
-			DotTimer.Change(0, 0);
+			DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
 			if (result1.Item1)
 			{
@@ -108,7 +108,7 @@ namespace ProNextDbUpdate
 
 				DotTimer.Change(1000, 1000);
 				var result2 = UpgradeEngine.UpgradeDatabasePrepare(result1.Item2, databaseBAKPath);
-				DotTimer.Change(0, 0);
+				DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
 				if (result2.Item1)
 				{
@@ -133,7 +133,7 @@ namespace ProNextDbUpdate
 
 						DotTimer.Change(1000, 1000);
 						var result3 = UpgradeEngine.UpgradeDatabaseMigrate(databaseName, result2.Item2);
-						DotTimer.Change(0, 0);
+						DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
 						if (result3)
 						{
@@ -163,15 +163,16 @@ namespace ProNextDbUpdate
 				{
 					exitCode = -5;
 
-					// Step 2 failed before any migration, so the original database is left as it
-					// is and only the temporary database is dropped.
+					// Step 2 failed before any migration, but its restore may already have replaced
+					// the original database, so that is restored before the temporary one is dropped.
 					if (!string.IsNullOrEmpty(result1.Item2))
 					{
 						Console.WriteLine("\r\n\r\nRemoving temporary database");
 
 						DotTimer.Change(1000, 1000);
+						UpgradeEngine.RestoreDatabase(databaseName);
 						UpgradeEngine.DeleteDatabase(result1.Item2);
-						DotTimer.Change(0, 0);
+						DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
 						Console.WriteLine("\r\n\r\nTemporary database successfully removed.\r\nDatabase upgrade has been aborted.");
 					}
@@ -187,7 +188,7 @@ namespace ProNextDbUpdate
 
 					DotTimer.Change(1000, 1000);
 					UpgradeEngine.DeleteDatabase(result1.Item2);
-					DotTimer.Change(0, 0);
+					DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
 					Console.WriteLine("\r\n\r\nTemporary database successfully removed.\r\nDatabase upgrade has been aborted.");
 				}
@@ -206,7 +207,7 @@ namespace ProNextDbUpdate
 				DotTimer.Change(1000, 1000);
 				UpgradeEngine.RestoreDatabase(databaseName);
 				UpgradeEngine.DeleteDatabase(result1.Item2);
-				DotTimer.Change(0, 0);
+				DotTimer.Change(Timeout.Infinite, Timeout.Infinite);
 
 				Console.WriteLine("\r\n\r\nDatabase upgrade has been aborted, original database has been restored");
 			}
