@@ -144,7 +144,7 @@ namespace Tests
 		{
 			var updater = Process.Start(new ProcessStartInfo("mono")
 			{
-				ArgumentList = { Path.Combine(Root, "001_ProNextDbUpdate", "src", "ProNextDbUpdate", "bin", Configuration, "net48", "ProNextDbUpdateProcess.exe"), $"Server=127.0.0.1,{port};User ID=sa;Password=sa", database, backupFolder },
+				ArgumentList = { Path.Combine(Root, "src", "ProNextDbUpdate", "bin", Configuration, "net48", "ProNextDbUpdateProcess.exe"), $"Server=127.0.0.1,{port};User ID=sa;Password=sa", database, backupFolder },
 				RedirectStandardOutput = true
 			});
 			string output = updater.StandardOutput.ReadToEnd();
