@@ -146,15 +146,15 @@ namespace ProNextDbUpdate
 		/// <param name="databaseName">The name of the database</param>
 		/// <returns>A tuple with:
 		///	- Item1: operation result
-		///	- Item2: physical path of the BAK file (executed on the server machine)
+		///	- Item2: name of the temporary database that keeps the original data
 		///	- Item3: database version (as defined on tbInfo table)
 		///	- Item4: database patch version (as defined on tbInfo table)</returns>
-		public static (bool resultSuccess, string backupFilePath, int? databaseVersion, int? databasePatchVersion) UpgradeDatabaseStart(string databaseName)
+		public static (bool resultSuccess, string upgradingDatabaseName, int? databaseVersion, int? databasePatchVersion) UpgradeDatabaseStart(string databaseName)
 		{
 			int? databaseVersion = null;
 			int? databasePatchVersion = null;
 
-			string backupFilePath = null;
+			string upgradingDatabaseName = null;
 
 			if (builder.ConnectionString == null)
 			{
@@ -254,7 +254,7 @@ namespace ProNextDbUpdate
 
 					// ExecuteScalar returns null when the procedure returns no rows, so ToString
 					// would throw here, and that lands in the catch as a failure.
-					backupFilePath = commandWithData.ExecuteScalar().ToString();
+					upgradingDatabaseName = commandWithData.ExecuteScalar().ToString();
 
 					// Taking the database offline with rollback immediate, then back online, drops
 					// every other session's connection before step 2.
@@ -277,7 +277,7 @@ namespace ProNextDbUpdate
 				catch (Exception ex)
 				{
 					Console.WriteLine($"\r\nException occurred: {ex.Message}");
-					return (false, backupFilePath, databaseVersion, databasePatchVersion);
+					return (false, upgradingDatabaseName, databaseVersion, databasePatchVersion);
 				}
 				finally
 				{
@@ -297,7 +297,7 @@ namespace ProNextDbUpdate
 
 			// Success depends only on the procedure having returned a non-empty value; the caller
 			// deletes that value later as a database name.
-			return (!string.IsNullOrEmpty(backupFilePath), backupFilePath, databaseVersion, databasePatchVersion);
+			return (!string.IsNullOrEmpty(upgradingDatabaseName), upgradingDatabaseName, databaseVersion, databasePatchVersion);
 		}
 
 		/// <summary>
