@@ -249,8 +249,8 @@ namespace ProNextDbUpdate
 					Console.WriteLine("\r\nBacking up database before upgrade, step 1/3");
 
 					commandWithData.CommandText = "Sys_UpgradeDatabaseStart";
-					// Four hours, because a full backup of a large database can take that long.
-					commandWithData.CommandTimeout = 14400;
+					// Four hours by default, because a full backup of a large database can take that long.
+					commandWithData.CommandTimeout = Settings.Default.CommandTimeout;
 
 					// ExecuteScalar returns null when the procedure returns no rows, so ToString
 					// would throw here, and that lands in the catch as a failure.
@@ -332,7 +332,7 @@ namespace ProNextDbUpdate
 					Console.WriteLine("\r\nPreparing database for upgrade, step 2/3");
 
 					commandWithData.CommandText = $"Sys_UpgradeDatabasePrepare";
-					commandWithData.CommandTimeout = 14400;
+					commandWithData.CommandTimeout = Settings.Default.CommandTimeout;
 					commandWithData.Parameters.Add("@DatabaseBAKFilePath", SqlDbType.NVarChar, -1).Value = backupFilePath;
 
 					// The procedure returns the name of the database restored from the supplied
@@ -439,7 +439,7 @@ namespace ProNextDbUpdate
 					}
 
 					commandWithData.CommandText = $"Sys_UpgradeDatabaseMigrate";
-					commandWithData.CommandTimeout = 14400;
+					commandWithData.CommandTimeout = Settings.Default.CommandTimeout;
 					// A failure here goes to the catch, so the procedure is not dropped, and the
 					// caller restores the original database.
 					commandWithData.ExecuteNonQuery();

@@ -26,7 +26,7 @@ namespace NextPluginDBUpdate.Properties {
         }
         
         /// <summary>
-        ///   Seconds to wait for the drop or the restore of a whole database.
+        ///   Seconds to wait for a command on a whole database: a backup, a restore, a migration or a drop.
         /// </summary>
         [global::System.Configuration.ApplicationScopedSettingAttribute()]
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
