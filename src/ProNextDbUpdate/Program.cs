@@ -70,9 +70,7 @@ namespace ProNextDbUpdate
 			// it and Change(Timeout.Infinite, Timeout.Infinite) stops it between steps.
 			DotTimer = new Timer((x) => { Console.Write("."); });
 
-			string connectionString = args[0];
-
-			sqlConnectionStringBuilder.ConnectionString = connectionString;
+			sqlConnectionStringBuilder.ConnectionString = args[0];
 			sqlConnectionStringBuilder.ConnectTimeout = 5;
 			sqlConnectionStringBuilder.ApplicationName = "NExT Database Upgrade";
 

@@ -609,9 +609,7 @@ namespace ProNextDbUpdateDirect
                 sessionsConnectionBuilder.Password = DatabaseConnectionStringBuilder.Password;
             }
 
-            string cnString = sessionsConnectionBuilder.ConnectionString;
-
-            using (SqlConnection cn = new SqlConnection(cnString))
+            using (SqlConnection cn = new SqlConnection(sessionsConnectionBuilder.ConnectionString))
             {
                 try
                 {
