@@ -548,7 +548,7 @@ namespace ProNextDbUpdateDirect
                                 }
                                 else
                                 {
-                                    ShowInformation(ProceduerNotTerminated);
+                                    ShowInformation(ProcedureNotTerminated);
                                     UpgradeStarted = false;
                                     ConnectionChecked = false;
                                 }
@@ -575,12 +575,12 @@ namespace ProNextDbUpdateDirect
                 }
                 else
                 {
-                    string sessionOpedInDB = $"{CloesSessions}:\r\n\r\n";
+                    string sessionsOpenInDB = $"{CloseSessions}:\r\n\r\n";
                     foreach (DataRow row in dataTableActiveSessions.Rows)
                     {
-                        sessionOpedInDB += $"{row["program_name"]} ({row["host_name"]})\r\n";
+                        sessionsOpenInDB += $"{row["program_name"]} ({row["host_name"]})\r\n";
                     }
-                    this.ShowError(sessionOpedInDB);
+                    this.ShowError(sessionsOpenInDB);
                     UpgradeStarted = false;
                     ConnectionChecked = false;
                 }

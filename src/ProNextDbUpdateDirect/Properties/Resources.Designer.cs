@@ -61,9 +61,9 @@ namespace ProNextDbUpdateDirect.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Closes all session in the Database.
         /// </summary>
-        public static string CloesSessions {
+        public static string CloseSessions {
             get {
-                return ResourceManager.GetString("CloesSessions", resourceCulture);
+                return ResourceManager.GetString("CloseSessions", resourceCulture);
             }
         }
         
@@ -133,9 +133,9 @@ namespace ProNextDbUpdateDirect.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Procedure not complete. Contact Syvalin.
         /// </summary>
-        public static string ProceduerNotTerminated {
+        public static string ProcedureNotTerminated {
             get {
-                return ResourceManager.GetString("ProceduerNotTerminated", resourceCulture);
+                return ResourceManager.GetString("ProcedureNotTerminated", resourceCulture);
             }
         }
         
