@@ -303,7 +303,7 @@ namespace ProNextDbUpdate
 		/// <summary>
 		/// Upgrade the database - step 2
 		/// </summary>
-		/// <param name="upgradingDatabaseName">The name of the database to be upgraded</param>
+		/// <param name="upgradingDatabaseName">The name of the temporary database from step 1, which holds the procedure</param>
 		/// <param name="backupFilePath">The path of the BAK file of the original database, executed on the MSSQL server machine</param>
 		/// <returns>A tuple with:
 		///	- Item1: operation result
